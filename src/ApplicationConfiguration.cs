@@ -1,0 +1,16 @@
+/// <summary>
+/// ApplicationConfiguration.Initialize() が参照する起動設定
+/// （視覚スタイル・テキスト描画・高DPIモード）を用意する。
+/// </summary>
+static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Must run before any form is created, or WinForms throws.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
