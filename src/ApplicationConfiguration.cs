@@ -1,6 +1,6 @@
 /// <summary>
 /// ApplicationConfiguration.Initialize() が参照する起動設定
-/// （視覚スタイル・テキスト描画・高DPIモード）を用意する。
+/// （視覚スタイル・テキスト描画）を用意する。
 /// </summary>
 static class ApplicationConfiguration
 {
@@ -11,6 +11,5 @@ static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

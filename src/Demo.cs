@@ -37,7 +37,7 @@ internal static class Demo
             Orders(("5001", "1", "A-01", "2", "1000"), ("5001", "2", "B-02", "1", "500")),
             Logs(("10:00:00", "admin", "ログイン")),
         };
-        EvidenceService.Capture(cfg, session, "初期状態", s0, phase: "受注確定");
+        EvidenceService.Capture(cfg, session, "初期状態", s0, label: "受注確定");
 
         // 処理実行後: 101 更新・102 削除・104 追加、明細1行追加、ログ2行
         var s1 = new[]
@@ -48,13 +48,13 @@ internal static class Demo
                 ("5001", "3", "C-03", "1", "800")),
             Logs(("10:00:00", "admin", "ログイン"), ("10:05:00", "admin", "受注確定")),
         };
-        EvidenceService.Capture(cfg, session, "受注確定ボタン押下", s1, phase: "受注確定");
+        EvidenceService.Capture(cfg, session, "受注確定ボタン押下", s1, label: "受注確定");
 
         // 表示し直し（変化なし）
-        EvidenceService.Capture(cfg, session, "画面再表示（変化なし）", s1, phase: "受注確定");
+        EvidenceService.Capture(cfg, session, "画面再表示（変化なし）", s1, label: "受注確定");
 
         // 同じ状態をもう一度取る（比較先は #01）
-        EvidenceService.Capture(cfg, session, "取り直し（#01 と比較）", s1, latestBasis: 1, phase: "再取得");
+        EvidenceService.Capture(cfg, session, "取り直し（#01 と比較）", s1, baseSequence: 1, label: "再取得");
 
         // 取得対象を変更した回（顧客は 101 だけに絞ったSQLへ差し替え）
         var cfg2 = new EvidenceConfig
@@ -68,7 +68,7 @@ internal static class Demo
         // cfg2 leaves out the log target, so only these two snapshots are recorded; s1[1] reuses
         // the order rows unchanged.
         var stored = EvidenceService.Capture(
-            cfg2, session, "取得対象を変更", new[] { narrow, s1[1] }, phase: "再取得");
+            cfg2, session, "取得対象を変更", new[] { narrow, s1[1] }, label: "再取得");
 
         // Only the last capture's result is returned.
         return stored.ExcelPath;

@@ -46,7 +46,7 @@ public sealed partial class MainForm
         _selectedOutputDir = Program.LoadLastOutputDir();
         _configLabel = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
         _sessionLabel = new Label { AutoSize = true };
-        _testNameBox = new TextBox { Width = 260, PlaceholderText = "例: 受注登録テスト_No.12" };
+        _testNameBox = new TextBox { Width = 260 };
         _outputDirBox = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
         _outputDirModeLabel = new Label { AutoSize = true, Anchor = AnchorStyles.Left };
         _excelPathBox = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
@@ -54,9 +54,8 @@ public sealed partial class MainForm
         _memoBox = new TextBox
         {
             Dock = DockStyle.Fill,
-            PlaceholderText = "例: 受注確定ボタン押下（Excel に出力されます）",
         };
-        _labelBox = new TextBox { Width = 200, PlaceholderText = "例: 受注確定" };
+        _labelBox = new TextBox { Width = 200 };
         _labelPreview = new Label { AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.DimGray };
         _asBaseBox = new CheckBox
         {
@@ -80,7 +79,7 @@ public sealed partial class MainForm
         _windowBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 520 };
         _modeBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 230 };
         _retakeScreenBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
-        _screenRowBox = new TextBox { Width = 56, PlaceholderText = "自動" };
+        _screenRowBox = new TextBox { Width = 56 };
         _screenRowHint = new Label { AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Color.DimGray };
 
         _screenButton = new Button
@@ -487,8 +486,7 @@ public sealed partial class MainForm
         using var dialog = new FolderBrowserDialog
         {
             Description = "出力先フォルダを選択（この中にテストごとのフォルダを作成します）",
-            InitialDirectory = OutputRoot ?? AppContext.BaseDirectory,
-            UseDescriptionForTitle = true,
+            SelectedPath = OutputRoot ?? AppContext.BaseDirectory,
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             ChangeOutputDir(dialog.SelectedPath);

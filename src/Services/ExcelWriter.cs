@@ -597,7 +597,7 @@ public static class ExcelWriter
         var columns = Math.Max(4, ws.LastColumnUsed()?.ColumnNumber() ?? 4);
         // Columns A–D are always cleared, and wider when the sheet uses more columns. Every
         // setting is cleared except the data type.
-        ws.Range(from, 1, to, columns).Clear(XLClearOptions.All & ~XLClearOptions.DataType);
+        ws.Range(from, 1, to, columns).Clear(XLClearOptions.All);
     }
 
     /// <summary>
@@ -1105,7 +1105,7 @@ public static class ExcelWriter
     }
 
     private static void WriteDataRow(IXLWorksheet ws, int row, string kind, string status,
-                                     string?[] values, XLColor fill, IReadOnlySet<int> changed, bool highlightChanges = false)
+                                     string?[] values, XLColor fill, ISet<int> changed, bool highlightChanges = false)
     {
         ws.Cell(row, 1).Value = kind;
         ws.Cell(row, 2).Value = status;

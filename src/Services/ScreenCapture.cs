@@ -11,6 +11,13 @@ public sealed record BrowserWindow(nint Handle, string Browser, string Title)
     public override string ToString() => $"[{Browser}] {Title}";
 }
 
+/// <summary>撮影方法（ウィンドウ全体／ページ全体）。</summary>
+public enum CaptureMode
+{
+    Window,
+    FullPage,
+}
+
 /// <summary>撮った画像と、何を撮ったかの説明。</summary>
 public sealed record CaptureImage(Bitmap Image, string Note);
 
@@ -466,7 +473,7 @@ public static class ScreenCapture
         SendInput(1, [input], Marshal.SizeOf<INPUT>());
     }
 
-    private static readonly nint DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2 = new(-4);
+    private static readonly nint DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2 = -4;
 
     /// <summary>このスレッドのDPIモードを一時的にPer-Monitor V2にして実行する（座標が物理ピクセルになる）。</summary>
     private static T PerMonitorDpi<T>(Func<T> action)

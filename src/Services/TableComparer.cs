@@ -3,8 +3,18 @@ using EvidenceTool.Models;
 
 namespace EvidenceTool.Services;
 
+/// <summary>行の判定（初回・変化なし・変更・追加・削除）。</summary>
+public enum RowStatus
+{
+    Initial,
+    Unchanged,
+    Changed,
+    Added,
+    Deleted,
+}
+
 /// <summary>1行分の比較結果（比較元・比較先・変化した項目）。</summary>
-public sealed record RowDiff(RowStatus Status, string[]? Before, string[]? After, IReadOnlySet<int> ChangedColumns);
+public sealed record RowDiff(RowStatus Status, string[]? Before, string[]? After, ISet<int> ChangedColumns);
 
 /// <summary>1テーブル分の比較結果。</summary>
 public sealed class TableDiff
@@ -16,10 +26,10 @@ public sealed class TableDiff
     public required bool HasPrevious { get; init; }
 
     /// <summary>キー項目の列。</summary>
-    public required IReadOnlySet<int> KeyColumnIndexes { get; init; }
+    public required ISet<int> KeyColumnIndexes { get; init; }
 
     /// <summary>比較する項目の列（設定の「比較する項目」／未指定ならキー以外の項目）。</summary>
-    public required IReadOnlySet<int> CompareColumnIndexes { get; init; }
+    public required ISet<int> CompareColumnIndexes { get; init; }
 
     public List<RowDiff> Rows { get; } = [];
 
@@ -47,7 +57,7 @@ public static class TableComparer
     private const string NullMark = "\0NULL";
 
     /// <summary>変化した項目が無い行に使う空の集合。</summary>
-    private static readonly IReadOnlySet<int> NoChanges = new HashSet<int>();
+    private static readonly ISet<int> NoChanges = new HashSet<int>();
 
     public static TableDiff Compare(TableSnapshot? previous, TableSnapshot current, TargetConfig target)
     {
@@ -197,7 +207,7 @@ public static class TableComparer
     }
 
     /// <summary>各行に「キー項目の組」の文字列を付ける。同じ組が複数あるときは 2 行目以降に通し番号を付けて区別する。</summary>
-    private static IEnumerable<(string Key, string[] Row)> WithKeys(IEnumerable<string[]> rows, IReadOnlySet<int> keyIndexes)
+    private static IEnumerable<(string Key, string[] Row)> WithKeys(IEnumerable<string[]> rows, ISet<int> keyIndexes)
     {
         var occurrences = new Dictionary<string, int>();
         var rowNumber = 0;
