@@ -369,10 +369,7 @@ public sealed partial class MainForm
         try
         {
             // 関連付けられたアプリで開き、無ければメモ帳で開く
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_configPath)
-            {
-                UseShellExecute = true,
-            });
+            ShellOpen(_configPath);
         }
         catch (System.ComponentModel.Win32Exception)
         {

@@ -239,6 +239,14 @@ public sealed partial class MainForm : Form
             Log("まだ出力されていません。");
             return;
         }
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        ShellOpen(path);
     }
+
+    /// <summary>ファイルやフォルダを関連付けられたアプリで開く。</summary>
+    private static void ShellOpen(string path)
+        // Mono 6.8 hands no path to xdg-open for UseShellExecute and throws, so on Unix xdg-open is
+        // started directly.
+        => System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{path}\"") { UseShellExecute = false }
+            : new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
 }

@@ -4,6 +4,7 @@ using EvidenceTool.Services;
 namespace EvidenceTool.Tests;
 
 /// <summary>Start (the config template), tests (sessions) and the output folder and workbook.</summary>
+[Collection(nameof(Program))]
 public sealed class SessionTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "evidence-sessions-" + Guid.NewGuid().ToString("N"));
