@@ -107,8 +107,8 @@ int ShowWindow(HWND hwnd, int cmd)
 int SetForegroundWindow(HWND hwnd)
 {
     if (!IsWindowVisible(hwnd)) return 0;
+    /* Raised only: without a window manager the tool could not take the input focus back. */
     XRaiseWindow(display, (Window)hwnd);
-    XSetInputFocus(display, (Window)hwnd, RevertToParent, CurrentTime);
     XSync(display, False);
     return 1;
 }
