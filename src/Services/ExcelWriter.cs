@@ -161,8 +161,8 @@ public static class ExcelWriter
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         workbook.SaveAs(path);
         // RemovePictures opens the file that SaveAs just wrote, so it must come after the save.
-        // From the drawing of the named sheet it removes every picture anchor whose name is in the
-        // deleted list, and any image part that no remaining picture points to.
+        // From the drawing of the named sheet it removes, for each name in the deleted list, the
+        // first picture anchor of that name, and any image part that no remaining picture points to.
         RemovePictures(path, pictures);
         // Crops go back last, after both rewrites of the file. The key is (sheet name, picture
         // name), so a renamed sheet or picture gets no crop back. A retaken screen whose image
@@ -614,12 +614,14 @@ public static class ExcelWriter
             || ((WorksheetPart)workbookPart.GetPartById(sheetId)).DrawingsPart is not { } drawingsPart
             || drawingsPart.WorksheetDrawing is not { } drawing) return;
 
-        // The child elements are copied because anchors are removed inside the loop.
+        // The child elements are copied because anchors are removed inside the loop. Each deleted
+        // name takes one anchor: the old one comes first, so the new picture of a retake that
+        // kept its file name stays.
         foreach (var anchor in drawing.ChildElements.ToList())
         {
             var picture = anchor.Descendants<DrawingPicture>().FirstOrDefault();
             if (picture?.NonVisualPictureProperties?.NonVisualDrawingProperties?.Name?.Value is not { } name
-                || !pictures.Item2.Contains(name)) continue;
+                || !pictures.Item2.Remove(name)) continue;
 
             // ほかの図が使っていない画像は消す
             var embed = picture.BlipFill?.Blip?.Embed?.Value;

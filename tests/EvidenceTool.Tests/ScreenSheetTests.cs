@@ -73,6 +73,9 @@ public sealed class ScreenSheetTests : IDisposable
         Assert.EndsWith("_画面01", moved);
         Assert.True(File.Exists(Path.Combine(moved, "screens", first.FileName)));
         Assert.Equal([first.Number, second.Number], _session.ListScreens().Select(s => s.Number));
+        // A retake within the same second keeps the file name, and so the picture's name.
+        Save(1, 1, retaken.TakenAt, 300, [retaken]);
+        Assert.Equal(["画面01-2_100100", "画面01_100200"], PictureNames(_session.ExcelPath));
 
         // A start row inside a placed screen is where the form asks before overlapping it.
         var overlap = (first.Row + first.EndRow) / 2;
