@@ -61,7 +61,7 @@ internal static class Program
         {
             File.WriteAllText(LastConfigFile, Path.GetFullPath(path), Encoding.UTF8);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }
@@ -85,7 +85,7 @@ internal static class Program
             else
                 File.WriteAllText(LastOutputDirFile, Path.GetFullPath(path), Encoding.UTF8);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }

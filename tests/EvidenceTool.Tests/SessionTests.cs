@@ -63,5 +63,19 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(_root, Program.LoadLastOutputDir());
         Program.SaveLastOutputDir(null);
         Assert.Null(Program.LoadLastOutputDir());
+
+        // Where the files cannot be written (a folder stands in their place), nothing is saved.
+        var blocked = new[] { "last_config.txt", "last_output_dir.txt" }.Select(n => Path.Combine(AppContext.BaseDirectory, n)).ToList();
+        blocked.ForEach(b => Directory.CreateDirectory(b));
+        try
+        {
+            Program.SaveLastConfigPath(other);
+            Program.SaveLastOutputDir(_root);
+            Program.SaveLastOutputDir(null);
+        }
+        finally
+        {
+            blocked.ForEach(Directory.Delete);
+        }
     }
 }
