@@ -196,11 +196,11 @@ public static class ScreenCapture
 
             // 先頭へ戻してから、呼んだときの位置まで送り直す。
             Wheel(downNotches);
-            await WaitSettledAsync(hwnd, area);
+            (await WaitSettledAsync(hwnd, area)).Dispose();
             if (upNotches > 0)
             {
                 Wheel(-upNotches);          // 呼んだときの位置に戻す
-                await WaitSettledAsync(hwnd, area);
+                (await WaitSettledAsync(hwnd, area)).Dispose();
             }
 
             // The count reaches MaxScreens only when the loop ran out without finding the bottom
