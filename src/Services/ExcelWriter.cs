@@ -353,7 +353,7 @@ public static class ExcelWriter
     /// シートを新しく作るときはすべての画面を書き、既存のシートでは撮り直した画面を前の場所へ書き直す
     /// </summary>
     private static ScreenTimelineResult? UpdateScreenSheets(
-        XLWorkbook workbook, ScreenTimelineSource source, out (string, List<string>) removedPictures)
+        XLWorkbook workbook, ScreenTimelineSource source, out (string SheetName, List<string> Names) removedPictures)
     {
         var (screens, snapshots, imagePath, targets, startRow) = source;
         // 取得番号から「データを取得する前」かどうかを表す文を作る
@@ -423,7 +423,7 @@ public static class ExcelWriter
             if (found != null)
             {
                 timeline.Pictures.Delete(found.Name);
-                removedPictures.Item2.Add(found.Name);
+                removedPictures.Names.Add(found.Name);
             }
             if (list.Any(s => s.Row == 0 && s.Number == old.Number && s.Part == old.Part))
                 positions[(old.Number, old.Part)] = position;
@@ -603,13 +603,13 @@ public static class ExcelWriter
     /// <summary>
     /// 消した図を、保存したファイルから取り除く（ほかの図が使っていない画像も消す）
     /// </summary>
-    private static void RemovePictures(string path, (string, List<string>) pictures)
+    private static void RemovePictures(string path, (string SheetName, List<string> Names) pictures)
     {
-        if (pictures.Item2.Count == 0) return;
+        if (pictures.Names.Count == 0) return;
         using var document = SpreadsheetDocument.Open(path, true);
         var workbookPart = document.WorkbookPart!;
         var sheetId = workbookPart.Workbook.Descendants<Sheet>()
-            .FirstOrDefault(s => (string?)s.Name == pictures.Item1)?.Id?.Value;
+            .FirstOrDefault(s => (string?)s.Name == pictures.SheetName)?.Id?.Value;
         if (sheetId == null
             || ((WorksheetPart)workbookPart.GetPartById(sheetId)).DrawingsPart is not { } drawingsPart
             || drawingsPart.WorksheetDrawing is not { } drawing) return;
@@ -621,7 +621,7 @@ public static class ExcelWriter
         {
             var picture = anchor.Descendants<DrawingPicture>().FirstOrDefault();
             if (picture?.NonVisualPictureProperties?.NonVisualDrawingProperties?.Name?.Value is not { } name
-                || !pictures.Item2.Remove(name)) continue;
+                || !pictures.Names.Remove(name)) continue;
 
             // ほかの図が使っていない画像は消す
             var embed = picture.BlipFill?.Blip?.Embed?.Value;
