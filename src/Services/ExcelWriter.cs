@@ -814,7 +814,7 @@ public static class ExcelWriter
         worksheet.Cell(2, 1).Style.Font.SetFontColor(InfoFont);
 
         var row = 4;
-        var longestSource = DisplayWidth("区分");
+        var longestKind = DisplayWidth("区分");
         var historyMap = history.ToDictionary(s => s.Sequence);
 
         // 設定ファイルに無くなった取得対象も、履歴にあれば出す
@@ -870,9 +870,8 @@ public static class ExcelWriter
                 // with that capture, or with nothing if it is missing from history. Any other
                 // capture compares with the capture just before it in history, whether or not that
                 // one holds this table.
-                var baseSnapshot = snapshot.IsBase ? null
+                var previous = snapshot.IsBase ? null
                     : snapshot.BaseSequence is { } bn ? historyMap.GetValueOrDefault(bn) : previousSnapshot;
-                var previous = baseSnapshot;
                 // This is set before the continue below, so a capture without this table still
                 // counts as the previous one for the next capture.
                 previousSnapshot = snapshot;
@@ -882,25 +881,25 @@ public static class ExcelWriter
 
                 var previousTable = previous == null ? null : FindTable(previous, target.Name);
                 var diff = TableComparer.Compare(previousTable, current, target);
-                var kinds = $"{snapshot.Label.Trim()}{(previousTable == null ? "前" : "後")}";
+                var kind = $"{snapshot.Label.Trim()}{(previousTable == null ? "前" : "後")}";
                 var rowFill = previousTable == null ? BeforeFill : AfterFill;
-                longestSource = Math.Max(longestSource, DisplayWidth(kinds));
+                longestKind = Math.Max(longestKind, DisplayWidth(kind));
 
                 // 今回の列が、最新の列のどこに当たるか
-                var beforeColumnMap = current.Columns
+                var latestColumnMap = current.Columns
                     .Select(c => latest.Columns.FindIndex(l => string.Equals(l, c, StringComparison.OrdinalIgnoreCase)))
                     .ToArray();
 
                 var blockFirst = row;
                 foreach (var rowDiff in diff.Rows)
                 {
-                    worksheet.Cell(row, 1).Value = kinds;
+                    worksheet.Cell(row, 1).Value = kind;
                     worksheet.Cell(row, 2).Value = $"#{snapshot.Sequence:00}";
                     var values = rowDiff.After ?? rowDiff.Before!;
                     for (var i = 0; i < values.Length; i++)
                     {
-                        if (beforeColumnMap[i] < 0) continue;
-                        var cell = worksheet.Cell(row, FixedColumns + 1 + beforeColumnMap[i]);
+                        if (latestColumnMap[i] < 0) continue;
+                        var cell = worksheet.Cell(row, FixedColumns + 1 + latestColumnMap[i]);
                         cell.Value = values[i] ?? NullText;
                         if (values[i] == null)
                         {
@@ -931,7 +930,7 @@ public static class ExcelWriter
                 if (row == blockFirst)
                 {
                     // 該当行がないときも区分を残す（何を見たか分からなくしない）
-                    worksheet.Cell(row, 1).Value = kinds;
+                    worksheet.Cell(row, 1).Value = kind;
                     worksheet.Cell(row, 2).Value = $"#{snapshot.Sequence:00}";
                     worksheet.Cell(row, 3).Value = "（データなし）";
                     worksheet.Cell(row, 3).Style.Font.SetFontColor(InfoFont);
@@ -943,7 +942,7 @@ public static class ExcelWriter
                 // 取得日時・操作メモ・判定の件数は「取得」列のコメント（赤い三角）に書く
                 blockStarts.Add(blockFirst);
                 var comment = worksheet.Cell(blockFirst, 2).CreateComment();
-                comment.AddText($"#{snapshot.Sequence:00}  {kinds}").AddNewLine()
+                comment.AddText($"#{snapshot.Sequence:00}  {kind}").AddNewLine()
                     .AddText($"取得日時：{snapshot.TakenAt:yyyy-MM-dd HH:mm:ss}").AddNewLine()
                     .AddText("操作メモ：" + (snapshot.Memo.Length > 0 ? snapshot.Memo : "（なし）")).AddNewLine()
                     .AddText("判定：" + TimelineResult(diff, previousTable == null ? null : previous));
@@ -960,7 +959,7 @@ public static class ExcelWriter
             row += 2; // 表と表の間を空ける
         }
 
-        worksheet.Column(1).Width = Math.Min(MaxColumnWidth, longestSource + 2);
+        worksheet.Column(1).Width = Math.Min(MaxColumnWidth, longestKind + 2);
         worksheet.Column(2).Width = 8;
         var lastColumn = worksheet.LastColumnUsed()?.ColumnNumber() ?? 1;
         for (var i = FixedColumns + 1; i <= lastColumn; i++)
