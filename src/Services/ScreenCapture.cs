@@ -287,9 +287,9 @@ public static class ScreenCapture
         var total = previous.Length - top - bottom;
         // Each candidate shift must leave at least this much overlap. For example, with total 1000
         // the minimum overlap is max(40, 166) = 166, so shifts 1..834 are tried.
-        var lastCandidate = Math.Max(40, total / 6); // 重なりがこれより少ないずれは候補にしない
+        var minOverlap = Math.Max(40, total / 6); // 重なりがこれより少ないずれは候補にしない
         (int shift, double error) result = (0, double.MaxValue);
-        for (int shift = 1; shift <= total - lastCandidate; shift++)
+        for (int shift = 1; shift <= total - minOverlap; shift++)
         {
             var overlap = total - shift;
             long difference = 0;
