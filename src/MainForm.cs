@@ -27,7 +27,6 @@ public sealed partial class MainForm : Form
     {
         int number;
         int part;
-        CaptureMode mode;
         if (_config == null)
             return;
         if (_windowBox.SelectedItem is not BrowserWindow window)
@@ -38,7 +37,7 @@ public sealed partial class MainForm : Form
         if (_session == null)
             StartNewSession();
         var session = _session!;
-        mode = _modeBox.SelectedItem as string == WindowModeText ? CaptureMode.Window : CaptureMode.FullPage;
+        var mode = _modeBox.SelectedItem as string == WindowModeText ? CaptureMode.Window : CaptureMode.FullPage;
         var memo = _memoBox.Text.Trim();
         var label = _labelBox.Text.Trim();
         // A continuation ignores the retake choice, so it always adds a part and never replaces
@@ -79,7 +78,7 @@ public sealed partial class MainForm : Form
                 ? $"{choice.Parts.Count}枚とも差し替え前の画像になり、今回撮影した画像が1枚目になります。2枚目以降は「続きを保存」で追加してください。\n"
                 : "";
             var confirm = screenLabel + " を撮り直して差し替えます（"
-                + $"{when}"
+                + when
                 + " に紐づいたまま）。\n" + extra
                 + "差し替え前の画像は Excel の画面時系列シートから消え、"
                 + "テストフォルダの「取り直し前」フォルダに移して残します。\n\nよろしいですか？";
@@ -103,11 +102,11 @@ public sealed partial class MainForm : Form
             return;
         }
         int? startRow = null;
-        var topHints = _screenRowBox.Text.Trim();
+        var startRowText = _screenRowBox.Text.Trim();
         // A start row applies only to new screens and continuations. Retakes ignore it.
-        if (topHints.Length > 0 && choice == null)
+        if (startRowText.Length > 0 && choice == null)
         {
-            if (!int.TryParse(topHints, out var specified) || specified < 4)
+            if (!int.TryParse(startRowText, out var specified) || specified < ExcelWriter.FirstScreenRow)
             {
                 Log("開始行は 4 以上の行番号を入れてください（空欄なら続きの行から保存します）。");
                 return;
