@@ -753,15 +753,15 @@ public sealed partial class MainForm
 
     /// <summary>取り直す回を選んでいれば、その1つ前の取得番号を返す。</summary>
     private int? RetakeBaseSequence()
-        => _retakeBox.Checked && _baseBox.SelectedItem is MainForm.RetakeDataChoice choice
+        => _retakeBox.Checked && _baseBox.SelectedItem is RetakeDataChoice choice
             ? choice.BaseSequence : null;
 
     /// <summary>取り直す回の一覧を新しい順に作る。</summary>
     private void RefreshBaseList()
     {
-        var selected = (_baseBox.SelectedItem as MainForm.RetakeDataChoice)?.Target.Sequence;
+        var selected = (_baseBox.SelectedItem as RetakeDataChoice)?.Target.Sequence;
         var snapshots = _session?.ListSnapshots() ?? [];
-        var choices = snapshots.Zip(snapshots.Skip(1), (previous, s) => new MainForm.RetakeDataChoice(s, previous.Sequence))
+        var choices = snapshots.Zip(snapshots.Skip(1), (previous, s) => new RetakeDataChoice(s, previous.Sequence))
             .Reverse()
             .ToList();
 
