@@ -103,9 +103,9 @@ public sealed class DataFetcher
 
         while (await reader.ReadAsync(ct))
         {
-            var row = new string[reader.FieldCount];
+            var row = new string?[reader.FieldCount];
             for (int i = 0; i < reader.FieldCount; i++)
-                row[i] = FormatValue(reader.GetValue(i))!;
+                row[i] = FormatValue(reader.GetValue(i));
             snapshot.Rows.Add(row);
         }
         return snapshot;
