@@ -70,11 +70,10 @@ public static class EvidenceService
             diffs.Add(diff);
         }
 
-        List<string>? removed = compareTo?.Tables
+        var removed = compareTo?.Tables
             .Select(t => t.TargetName)
             .Where(name => config.Targets.All(t => t.Name != name))
-            .ToList();
-        removed ??= new List<string>();
+            .ToList() ?? new List<string>();
 
         var effective = prior.Except(discarded).Append(snapshot).ToList();
         var screens = session.ListScreens();
