@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using EvidenceTool.Models;
 
 namespace EvidenceTool.Services;
