@@ -1,5 +1,5 @@
 /*
- * Stand-in browser for trying and testing the screen jobs on X11 (built as chrome, and as a copy
+ * Stand-in browser for trying and testing the screen captures on X11 (built as chrome, and as a copy
  * named msedge). Usage: chrome TITLE PAGE.ppm
  * It opens a top-level window titled TITLE with a strip for tabs and the address bar, and a child
  * window of class Chrome_RenderWidgetHostHWND (the page body) that shows the binary PPM (P6)

@@ -6,7 +6,7 @@ using MySqlConnector;
 
 namespace EvidenceTool.Tests;
 
-/// <summary>The data capture job (取得してExcel出力) against MariaDB, as the form calls it.</summary>
+/// <summary>The data capture (取得してExcel出力) against MariaDB, as the form calls it.</summary>
 public sealed class CaptureTests : IDisposable
 {
     private const string Targets = """
