@@ -355,7 +355,7 @@ public static class ExcelWriter
     private static ScreenTimelineResult? UpdateScreenSheets(
         XLWorkbook workbook, ScreenTimelineSource source, out (string SheetName, List<string> Names) removedPictures)
     {
-        var (screens, snapshots, imagePath, targets, startRow) = source;
+        var (screens, snapshots, imagePath, removed, startRow) = source;
         // 取得番号から「データを取得する前」かどうかを表す文を作る
         var dataText = DataTextFunc(snapshots);
         var problems = new List<string>();
@@ -392,7 +392,7 @@ public static class ExcelWriter
             timeline.Column(4).Width = 40;
             // 新しいシートには、すべての画面を書き直す
             list = list.Select(s => s with { Row = 0, EndRow = 0 }).ToList();
-            targets = null;
+            removed = null;
         }
         else
         {
@@ -400,18 +400,18 @@ public static class ExcelWriter
             list = RefreshLayout(timeline, ApplyScreenListRows(workbook, list), imagePath);
             // The screens being retaken get the same row corrections as the list, so their old
             // positions line up.
-            if (targets != null) targets = ApplyScreenListRows(workbook, targets);
+            if (removed != null) removed = ApplyScreenListRows(workbook, removed);
         }
         removedPictures = (timeline.Name, new List<string>());
 
         // 撮り直す画面の図を消して、その場所を控える（撮り直さない画面は本文を消す）
         var positions = new Dictionary<(int, int), (ScreenInfo Old, IXLCell? TopLeft, int Left, int Top)>();
-        var targetList = targets?.ToList() ?? [];
-        var pictures = MatchPictures(timeline, targetList, list.Concat(targetList));
+        var removedList = removed?.ToList() ?? [];
+        var pictures = MatchPictures(timeline, removedList, list.Concat(removedList));
         // For each placed screen being retaken, its picture is deleted and its name recorded for
         // RemovePictures. If the new list holds the same number and part unplaced, the old
         // position is kept for rewriting; otherwise only the old text rows are cleared.
-        foreach (var old in targetList.Where(s => s.Row > 0))
+        foreach (var old in removedList.Where(s => s.Row > 0))
         {
             var found = pictures.GetValueOrDefault((old.Number, old.Part));
             var position = (
