@@ -6,8 +6,10 @@ namespace EvidenceTool.Tests;
 
 /// <summary>
 /// ScreenCapture against the stand-in browser (stubs/build/chrome) on the X display of the
-/// environment (Xvfb in .ci/run).
+/// environment (Xvfb in .ci/run). In the collection of MainFormTests, so the form never covers the
+/// browser on the shared screen while it is copied.
 /// </summary>
+[Collection(nameof(Program))]
 public sealed class ScreenCaptureTests : IDisposable
 {
     private const int PageWidth = 500;
