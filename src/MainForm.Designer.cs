@@ -12,7 +12,7 @@ public sealed partial class MainForm
     /// <summary>参照で選んだ出力先 Excel（null はテスト既定）。</summary>
     private string? _selectedExcelPath;
 
-    private readonly TextBox _configLabel;
+    private readonly TextBox _configPathBox;
     private readonly Label _sessionLabel;
     private readonly TextBox _testNameBox;
     private readonly TextBox _outputDirBox;
@@ -44,7 +44,7 @@ public sealed partial class MainForm
     {
         _configPath = configPath;
         _selectedOutputDir = Program.LoadLastOutputDir();
-        _configLabel = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
+        _configPathBox = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
         _sessionLabel = new Label { AutoSize = true };
         _testNameBox = new TextBox { Width = 260 };
         _outputDirBox = new TextBox { Width = 400, ReadOnly = true, TabStop = false };
@@ -154,7 +154,7 @@ public sealed partial class MainForm
         var reloadButton = new Button { Text = "設定再読込", AutoSize = true };
         reloadButton.Click += (_, _) => LoadConfig();
         table.Controls.Add(new Label { Text = "設定ファイル", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 0);
-        table.Controls.Add(Flow(_configLabel, selectButton, editButton, reloadButton), 1, 0);
+        table.Controls.Add(Flow(_configPathBox, selectButton, editButton, reloadButton), 1, 0);
 
         // テスト名と初期化
         var newButton = new Button { Text = "新規テスト開始", AutoSize = true };
@@ -287,7 +287,7 @@ public sealed partial class MainForm
         try
         {
             _config = EvidenceTool.Config.EvidenceConfig.Load(_configPath);
-            _configLabel.Text = _config.ConfigPath;
+            _configPathBox.Text = _config.ConfigPath;
             if (_session == null)
                 ResumeSession();
             
@@ -296,7 +296,7 @@ public sealed partial class MainForm
         catch (Exception ex)
         {
             _config = null;
-            _configLabel.Text = _configPath;
+            _configPathBox.Text = _configPath;
             Log("設定ファイルの読み込みに失敗しました: " + ex.Message);
         }
 
