@@ -331,7 +331,7 @@ public static class ExcelWriter
     /// <summary>文だけが書かれている終端の行（継続ブロックは行そのもの）</summary>
     private static int TextEndRow(IXLWorksheet ws, ScreenInfo screen)
         => screen.Part > 1 ? screen.Row
-        : screen.Row + (ws.Cell(screen.Row, 1).GetString().StartsWith("■") ? 2 : 0) + ScreenInfoRows;
+        : screen.Row + (ws.Cell(screen.Row, 1).GetString().StartsWith("■") ? GroupHeaderRows : 0) + ScreenInfoRows;
 
     /// <summary>
     /// 「画面時系列」「画面一覧」シートを更新して保存する。ファイルが無ければ作る
